@@ -12,8 +12,8 @@ public class RawPrint {
     static extern int StartDocPrinter(IntPtr handle, int level, [In] DocInfo info);
     [DllImport("winspool.drv", SetLastError = true)] static extern bool StartPagePrinter(IntPtr handle);
     [DllImport("winspool.drv", SetLastError = true)] static extern bool WritePrinter(IntPtr handle, byte[] data, int count, out int written);
-    [DllImport("winspool.drv")] static extern bool EndPagePrinter(IntPtr handle);
-    [DllImport("winspool.drv")] static extern bool EndDocPrinter(IntPtr handle);
+    [DllImport("winspool.drv", SetLastError = true)] static extern bool EndPagePrinter(IntPtr handle);
+    [DllImport("winspool.drv", SetLastError = true)] static extern bool EndDocPrinter(IntPtr handle);
     [DllImport("winspool.drv")] static extern bool ClosePrinter(IntPtr handle);
     [DllImport("winspool.drv")] static extern bool AbortPrinter(IntPtr handle);
 
